@@ -15,10 +15,7 @@ public sealed class BepInPlugin : Attribute
     public BepInPlugin(string GUID, string Name, string Version) => this.GUID = GUID;
 }
 
-public sealed class BepInDependency : Attribute
-{
-    public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) { }
-}
+public sealed class BepInDependency : Attribute { public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) { } }
 
 public abstract class BaseUnityPlugin : MonoBehaviour
 {

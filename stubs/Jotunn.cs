@@ -17,10 +17,7 @@ namespace Jotunn.Utils
 public enum CompatibilityLevel { EveryoneMustHaveMod }
 public enum VersionStrictness { Patch }
 
-public sealed class NetworkCompatibilityAttribute : Attribute
-{
-    public NetworkCompatibilityAttribute(CompatibilityLevel level, VersionStrictness strictness) { }
-}
+public sealed class NetworkCompatibilityAttribute : Attribute { public NetworkCompatibilityAttribute(CompatibilityLevel level, VersionStrictness strictness) { } }
 
 public static class AssetUtils
 {
