@@ -30,7 +30,7 @@ public class Object
         var map = new Dictionary<object, object>();
         GameObject copy = Copy(original.transform, map);
         foreach (var pair in map.ToArray())
-            if (pair.Key is MonoBehaviour) CopyFields(pair.Key, pair.Value, map);
+            if (pair.Key is Component part && !(part is Transform)) CopyFields(part, pair.Value, map);
         Component.Wake(copy.transform.GetComponentsInChildren<Component>());
         return copy;
     }
