@@ -65,9 +65,9 @@ namespace StormruneArmory
         private void BindHand()
         {
             var equipment = GetComponentInParent<VisEquipment>();
-            bool inLeftHand = equipment && (transform.parent == equipment.m_leftHand ||
+            bool inHand = equipment && (transform.parent == equipment.m_leftHand ||
                 transform.parent == equipment.m_rightHand);
-            var owner = inLeftHand ? equipment.GetComponent<Player>() : null;
+            var owner = inHand ? equipment.GetComponent<Player>() : null;
             // Runs on enable and on every reparent. Nothing changes when the owner is the same,
             // and a disabled component never binds.
             if (wielder == owner || !isActiveAndEnabled) return;
@@ -123,8 +123,8 @@ namespace StormruneArmory
         private void PointAt(Vector3 target, Vector3 sightDirection)
         {
             // The character's up vector keeps the gun upright while only yaw and pitch change.
-            Vector3 side = wielder.transform.up;
-            gripPivot.rotation = Quaternion.LookRotation(sightDirection, side);
+            Vector3 up = wielder.transform.up;
+            gripPivot.rotation = Quaternion.LookRotation(sightDirection, up);
             Vector3 boreEnd = secondMuzzle ? (muzzle.position + secondMuzzle.position) * 0.5f : muzzle.position;
             // First points along the sight line, then corrects for how far the bore end sits off
             // that line. The barrel line then passes through the target.
@@ -133,7 +133,7 @@ namespace StormruneArmory
             // The correction is skipped when the target is less than 0.02 m ahead along the sight,
             // where the bore vector is degenerate or points backward.
             if (Vector3.Dot(bore, sightDirection) > 0.02f)
-                gripPivot.rotation = Quaternion.LookRotation(bore, side);
+                gripPivot.rotation = Quaternion.LookRotation(bore, up);
         }
 
         private static readonly int SightLayers = LayerMask.GetMask(
@@ -142,8 +142,8 @@ namespace StormruneArmory
 
         internal static Vector3 SightTarget(Player player, Vector3 direction)
         {
-            Vector3 camera = player.GetEyePoint();
-            Vector3 start = camera;
+            Vector3 eye = player.GetEyePoint();
+            Vector3 start = eye;
             GameCamera gameCamera = GameCamera.instance;
             // 0.995 is about 5.7°. Inside that cone the ray uses the camera's line instead,
             // starting level with the eye's depth, so objects between camera and player are not
@@ -152,7 +152,7 @@ namespace StormruneArmory
             {
                 Vector3 cameraPosition = gameCamera.transform.position;
                 direction = gameCamera.transform.forward;
-                start = cameraPosition + direction * Vector3.Dot(camera - cameraPosition, direction);
+                start = cameraPosition + direction * Vector3.Dot(eye - cameraPosition, direction);
             }
             float distance = 260f;
             Vector3 target = start + direction * 260f;
