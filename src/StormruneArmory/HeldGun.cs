@@ -155,10 +155,10 @@ namespace StormruneArmory
                 start = cameraPosition + direction * Vector3.Dot(eye - cameraPosition, direction);
             }
             float distance = 260f;
-            Vector3 target = start + direction * 260f;
+            Vector3 target = start + direction * distance;
             // RaycastAll returns hits unordered, so the loop keeps the nearest hit not on the
             // player. With no hit, the target is 260 m out.
-            foreach (RaycastHit hit in Physics.RaycastAll(start, direction, 260f, SightLayers,
+            foreach (RaycastHit hit in Physics.RaycastAll(start, direction, distance, SightLayers,
                 QueryTriggerInteraction.Ignore))
             {
                 if (hit.distance >= distance || hit.collider.transform.IsChildOf(player.transform)) continue;
