@@ -302,12 +302,12 @@ namespace StormruneArmory
     {
         private Animator rig;
         private AnimatorCullingMode originalMode;
-        private int equipped;
+        private int holders;
         internal void Acquire()
         {
             // Counts every holder. Only the first switches the animator, and the count rises even
             // without an Animator so Release stays balanced.
-            if (equipped++ != 0) return;
+            if (holders++ != 0) return;
             rig = GetComponentInChildren<Animator>();
             if (!rig) return;
             originalMode = rig.cullingMode;
@@ -318,7 +318,7 @@ namespace StormruneArmory
         {
             // The saved mode is restored only by the last release, and only if nothing else has
             // changed the mode since.
-            if (--equipped == 0 && rig && rig.cullingMode == AnimatorCullingMode.AlwaysAnimate)
+            if (--holders == 0 && rig && rig.cullingMode == AnimatorCullingMode.AlwaysAnimate)
                 rig.cullingMode = originalMode;
         }
     }
